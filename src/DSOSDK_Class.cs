@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using System.Text;
 
 namespace DSO_CSharp
 {
@@ -41,13 +42,13 @@ namespace DSO_CSharp
         private static extern bool _uDsoSDKSelectGroup(int iGroup);
 
         [DllImport("DSOSDK.dll", EntryPoint = "uDsoSDKGetVendorName", CallingConvention = CallingConvention.StdCall)]
-        private static extern bool _uDsoSDKGetVendorName(int iDevice, [MarshalAs(UnmanagedType.LPStr)]string szVendorName);
+        private static extern bool _uDsoSDKGetVendorName(int iDevice, [MarshalAs(UnmanagedType.LPStr)]StringBuilder szVendorName);
 
         [DllImport("DSOSDK.dll", EntryPoint = "uDsoSDKGetProductName", CallingConvention = CallingConvention.StdCall)]
-        private static extern bool _uDsoSDKGetProductName(int iDevice, [MarshalAs(UnmanagedType.LPStr)]string szProductName);
+        private static extern bool _uDsoSDKGetProductName(int iDevice, [MarshalAs(UnmanagedType.LPStr)]StringBuilder szProductName);
 
         [DllImport("DSOSDK.dll", EntryPoint = "uDsoSDKGetSerialNum", CallingConvention = CallingConvention.StdCall)]
-        private static extern bool _uDsoSDKGetSerialNum(int iDevice, [MarshalAs(UnmanagedType.LPStr)]string szSerialNum);
+        private static extern bool _uDsoSDKGetSerialNum(int iDevice, [MarshalAs(UnmanagedType.LPStr)]StringBuilder szSerialNum);
 
         [DllImport("DSOSDK.dll", EntryPoint = "uDsoSDKGetCalibrationData", CallingConvention = CallingConvention.StdCall)]
         private static extern bool _uDsoSDKGetCalibrationData(int iDevice, [MarshalAs(UnmanagedType.LPArray)]double[] pdbValue);
@@ -183,20 +184,20 @@ namespace DSO_CSharp
         }
 
         /// <summary>
-        /// The string goes out as a one-way ANSI copy, so text the native side writes into it does
-        /// not reach the caller's managed string.
+        /// The native side writes the text into the caller's StringBuilder, which must have room
+        /// for it; the same holds for the product name and serial number.
         /// </summary>
-        public bool uDsoSDKGetVendorName(int iDevice, [MarshalAs(UnmanagedType.LPStr)]string szVendorName)
+        public bool uDsoSDKGetVendorName(int iDevice, [MarshalAs(UnmanagedType.LPStr)]StringBuilder szVendorName)
         {
             return _uDsoSDKGetVendorName(iDevice, szVendorName);
         }
 
-        public bool uDsoSDKGetProductName(int iDevice, [MarshalAs(UnmanagedType.LPStr)]string szProductName)
+        public bool uDsoSDKGetProductName(int iDevice, [MarshalAs(UnmanagedType.LPStr)]StringBuilder szProductName)
         {
             return _uDsoSDKGetProductName(iDevice, szProductName);
         }
 
-        public bool uDsoSDKGetSerialNum(int iDevice, [MarshalAs(UnmanagedType.LPStr)]string szSerialNum)
+        public bool uDsoSDKGetSerialNum(int iDevice, [MarshalAs(UnmanagedType.LPStr)]StringBuilder szSerialNum)
         {
             return _uDsoSDKGetSerialNum(iDevice, szSerialNum);
         }
