@@ -333,6 +333,11 @@ int uDsoSDKReadExRaw(int iDev, int *piFlag, short *lpsData, double *pdbYofsA, do
     return 1;
 }
 
+static double CodeToMv(short sCode, double dbYOfsA, double dbYOfsB, double dbYMul)
+{
+    return (sCode - dbYOfsA) * dbYMul - dbYOfsB;
+}
+
 static int ReadDbl(int iDev, int *piFlag, double *lpsData, const int *piProbe, double dbUnit)
 {
     double adbA[2], adbB[2], adbMul[2];
@@ -340,7 +345,7 @@ static int ReadDbl(int iDev, int *piFlag, double *lpsData, const int *piProbe, d
         return 0;
     for (int c = 0; c < 2; c++)
         for (int i = 0; i < g_iDataLen; i++)
-            lpsData[c * g_iDataLen + i] = ((g_asData[Scope(iDev)][c][i] - adbA[c]) * adbMul[c] - adbB[c])
+            lpsData[c * g_iDataLen + i] = CodeToMv(g_asData[Scope(iDev)][c][i], adbA[c], adbB[c], adbMul[c])
                                           * piProbe[c] * dbUnit;
     return 1;
 }
@@ -368,7 +373,7 @@ int uDsoSDKMeasExInit(int iCh, int iVoltDiv, double dbVOfs, double dbYOfsA, doub
     g_iWaveRate = iScData;
     g_pdbWave = malloc(g_iWaveLen * sizeof(double));
     for (int i = 0; i < g_iWaveLen; i++)
-        g_pdbWave[i] = ((lpwWaveform[iCh * g_iWaveLen + i] - dbYOfsA) * dbYMul - dbYOfsB) * iProbe - dbVOfs;
+        g_pdbWave[i] = CodeToMv(lpwWaveform[iCh * g_iWaveLen + i], dbYOfsA, dbYOfsB, dbYMul) * iProbe - dbVOfs;
     return 1;
 }
 
