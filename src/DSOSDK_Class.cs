@@ -18,7 +18,7 @@ namespace DSO_CSharp
         private static extern bool _uDsoSDKMeasExAddType(int iType);
 
         [DllImport("DSOSDK.dll", EntryPoint = "uDsoSDKMeasExStart", CallingConvention = CallingConvention.StdCall)]
-        private static extern bool _uDsoSDKMeasExStart(int iStart, int iEnd, ref bool pbForceStop);
+        private static extern bool _uDsoSDKMeasExStart(int iStart, int iEnd, ref int pbForceStop);
 
         [DllImport("DSOSDK.dll", EntryPoint = "uDsoSDKMeasExGetResult", CallingConvention = CallingConvention.StdCall)]
         private static extern bool _uDsoSDKMeasExGetResult(int iType);
@@ -124,10 +124,10 @@ namespace DSO_CSharp
         }
 
         /// <summary>
-        /// pbForceStop is passed by ref, so the native side sees the caller's variable for the
-        /// length of this call.
+        /// pbForceStop is an int (nonzero stops) passed by ref, so it is pinned and the native side
+        /// sees the caller's variable, as any thread sets it, for the length of this call.
         /// </summary>
-        public bool uDsoSDKMeasExStart(int iStart, int iEnd, ref bool pbForceStop)
+        public bool uDsoSDKMeasExStart(int iStart, int iEnd, ref int pbForceStop)
         {
             return _uDsoSDKMeasExStart(iStart, iEnd, ref pbForceStop);
         }

@@ -76,8 +76,8 @@ namespace DSO_CSharp
                 {
                     dso.uDsoSDKMeasExAddType(iType);
                 }
-                bool bForceStop = false;
-                dso.uDsoSDKMeasExStart(0, iRecordLength, ref bForceStop);
+                int iForceStop = 0;
+                dso.uDsoSDKMeasExStart(0, iRecordLength, ref iForceStop);
                 StringBuilder szLine = new StringBuilder("CH" + (iCh + 1) + ":");
                 for (int i = 0; i < aiMeasType.Length; i++)
                 {

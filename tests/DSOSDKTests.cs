@@ -189,25 +189,25 @@ namespace DSO_CSharp.Tests
                 Assert.True(dso.uDsoSDKMeasExAddType(iType));
             }
             Assert.False(dso.uDsoSDKMeasExAddType(7));
-            bool bForceStop = false;
-            Assert.True(dso.uDsoSDKMeasExStart(0, 1000, ref bForceStop));
+            int iForceStop = 0;
+            Assert.True(dso.uDsoSDKMeasExStart(0, 1000, ref iForceStop));
             Assert.Equal(800, dso.uDsoSDKMeasExGetValue(2), 6);
             Assert.Equal(100, dso.uDsoSDKMeasExGetValue(3), 6);
             Assert.Equal(Math.Sqrt((500.0 * 500 + 300 * 300) / 2), dso.uDsoSDKMeasExGetValue(4), 6);
             Assert.Equal(1000, dso.uDsoSDKMeasExGetValue(5), 6);
             Assert.False(dso.uDsoSDKMeasExGetResult(1));
 
-            Assert.True(dso.uDsoSDKMeasExStart(0, 150, ref bForceStop));
+            Assert.True(dso.uDsoSDKMeasExStart(0, 150, ref iForceStop));
             Assert.True(dso.uDsoSDKMeasExGetResult(2));
             Assert.False(dso.uDsoSDKMeasExGetResult(5));
-            Assert.False(dso.uDsoSDKMeasExStart(0, 1001, ref bForceStop));
-            bForceStop = true;
-            Assert.False(dso.uDsoSDKMeasExStart(0, 1000, ref bForceStop));
+            Assert.False(dso.uDsoSDKMeasExStart(0, 1001, ref iForceStop));
+            iForceStop = 1;
+            Assert.False(dso.uDsoSDKMeasExStart(0, 1000, ref iForceStop));
             Assert.False(dso.uDsoSDKMeasExGetResult(2));
 
             Assert.True(dso.uDsoSDKMeasExFreeResource());
-            bForceStop = false;
-            Assert.False(dso.uDsoSDKMeasExStart(0, 1000, ref bForceStop));
+            iForceStop = 0;
+            Assert.False(dso.uDsoSDKMeasExStart(0, 1000, ref iForceStop));
         }
 
         [Fact]
