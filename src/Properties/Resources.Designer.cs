@@ -1,10 +1,3 @@
-using System.Resources;
-using System.Globalization;
-using System.ComponentModel;
-using System.CodeDom.Compiler;
-using System.Diagnostics;
-using System.Runtime.CompilerServices;
-
 namespace DSO_CSharp.Properties
 {
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "4.0.0.0")]
